@@ -2075,8 +2075,8 @@ namespace WebsiteHelper
                 {
                     if (!(imageInfo.ColorSpace == ColorSpace.sRGB || imageInfo.ColorSpace == ColorSpace.sRGB || imageInfo.ColorSpace == ColorSpace.sRGB))
                     {
-                        image.AddProfile(ColorProfile.USWebCoatedSWOP);
-                        image.AddProfile(ColorProfile.SRGB);
+                        image.SetProfile(ColorProfile.USWebCoatedSWOP);
+                        image.SetProfile(ColorProfile.SRGB);
                     }
 
 
