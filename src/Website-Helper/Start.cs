@@ -162,7 +162,7 @@ namespace WebsiteHelper
 
         private string projectFile { get; set; }
         private ProjectSettings projectSettings { get; set; }
-        private string ProjectPath => projectFile?.Substring(0, projectFile.LastIndexOf('\\'));
+        private string ProjectPath => projectFile?.Substring(0, projectFile.LastIndexOf(Path.DirectorySeparatorChar));
         private List<UrlEngineConfig> ueConfigs { get; set; }
         private MaterialRadioButton radioUrl { get; set; }
         private MaterialRadioButton radioText { get; set; }
@@ -196,7 +196,7 @@ namespace WebsiteHelper
         {
             if (createProjectFolderDialog.ShowDialog() == DialogResult.OK)
             {
-                projectFile = createProjectFolderDialog.SelectedPath + "\\" + Guid.NewGuid() + ".whc";
+                projectFile = Path.Combine(createProjectFolderDialog.SelectedPath, Guid.NewGuid() + ".whc");
                 loadProject();
             }
         }
@@ -233,7 +233,7 @@ namespace WebsiteHelper
                     projectSettings.WebsiteSettings.Name = oldConfigs.FirstOrDefault(x => x.Key == "USERCONFIG").Value?.Split('|').FirstOrDefault();
                     projectSettings.WebsiteSettings.Email = oldConfigs.FirstOrDefault(x => x.Key == "USERCONFIG").Value?.Split('|')?.Skip(1).FirstOrDefault();
                     projectSettings.WebsiteSettings.ContactSender = oldConfigs.FirstOrDefault(x => x.Key == "USERCONFIG").Value?.Split('|')?.LastOrDefault();
-                    projectSettings.UrlSettings = oldConfigs.Where(x => x.Key.StartsWith("\\")).ToDictionary(x => x.Key, x => x.Value);
+                    projectSettings.UrlSettings = oldConfigs.Where(x => x.Key.StartsWith(Path.DirectorySeparatorChar.ToString())).ToDictionary(x => x.Key, x => x.Value);
                     projectSettings.ErrorSettings.ErrorSettingType = oldConfigs.FirstOrDefault(x => x.Key == "404SETTINGS").Value.StartsWith("URLVALUE:") ? ErrorSettingType.Url : ErrorSettingType.Content;
                     projectSettings.ErrorSettings.Value = oldConfigs.FirstOrDefault(x => x.Key == "404SETTINGS").Value.Replace("URLVALUE:", "");
                     projectSettings.CleanMobiriseProject = oldConfigs.FirstOrDefault(x => x.Key == "MOBIRISEPROJECT").Value == "TRUE";
@@ -261,10 +261,10 @@ namespace WebsiteHelper
 
             var hasModifiedFiles = "";
             int by = 100;
-            if (Pri.LongPath.File.Exists($"{projectPath}\\.htaccess"))
+            if (Pri.LongPath.File.Exists(Path.Combine(projectPath, ".htaccess")))
             {
                 bool modified = false;
-                string htaccess = Pri.LongPath.File.ReadAllText($"{projectPath}\\.htaccess");
+                string htaccess = Pri.LongPath.File.ReadAllText(Path.Combine(projectPath, ".htaccess"));
                 int index = htaccess.IndexOf("\n#CHECKSUM:");
                 if (index >= 0)
                 {
@@ -274,7 +274,7 @@ namespace WebsiteHelper
 
                     if (oldChecksum == newChecksum) modified = true;
                 }
-                if (!modified) hasModifiedFiles += $"- {projectPath}\\.htaccess\n";
+                if (!modified) hasModifiedFiles += $"- {Path.Combine(projectPath, ".htaccess")}\n";
             }
 
 
@@ -399,7 +399,7 @@ namespace WebsiteHelper
                 if (!file.EndsWith(".html") && !file.EndsWith(".php")) continue;
                 var path = file.Replace(projectPath, "");
 
-                if (path == "\\Route\\Engine.php" || path == "\\Route\\RouteConfig.php" || path == "\\index - descriptions.php" || path == "\\Route\\Route.php")
+                if (path.Replace(Path.DirectorySeparatorChar, '\\') == "\\Route\\Engine.php" || path.Replace(Path.DirectorySeparatorChar, '\\') == "\\Route\\RouteConfig.php" || path.Replace(Path.DirectorySeparatorChar, '\\') == "\\index - descriptions.php" || path.Replace(Path.DirectorySeparatorChar, '\\') == "\\Route\\Route.php")
                 {
                     string content = Pri.LongPath.File.ReadAllText(file);
                     int index = content.IndexOf($"\n//CHECKSUM:");
@@ -415,13 +415,13 @@ namespace WebsiteHelper
                     continue;
                 }
 
-                if ((path.StartsWith("\\PHPMailer-5.2-stable\\")) || path == "\\mailscript.php") continue;
+                if ((path.Replace(Path.DirectorySeparatorChar, '\\').StartsWith("\\PHPMailer-5.2-stable\\")) || path.Replace(Path.DirectorySeparatorChar, '\\') == "\\mailscript.php") continue;
 
                 string url = projectSettings.UrlSettings.Where(x => x.Key == path).Select(x => x.Value)?.FirstOrDefault();
                 if (url == null)
                 {
                     url = path.Replace('\\', '/').Substring(0, path.LastIndexOf('.'));
-                    if(path == "\\index.html") url = "/";
+                    if(path.Replace(Path.DirectorySeparatorChar, '\\') == "\\index.html") url = "/";
                     projectSettings.UrlSettings.Add(path, url);
                 }
 
@@ -1099,15 +1099,15 @@ namespace WebsiteHelper
 
         private void generateFiles()
         {
-            if (!Pri.LongPath.Directory.Exists(ProjectPath + "\\Route"))
+            if (!Pri.LongPath.Directory.Exists(Path.Combine(ProjectPath, "Route")))
             {
-                Pri.LongPath.Directory.CreateDirectory(ProjectPath + "\\Route");
+                Pri.LongPath.Directory.CreateDirectory(Path.Combine(ProjectPath, "Route"));
             }
-            Pri.LongPath.File.WriteAllText(ProjectPath + "\\Route\\RouteConfig.php", WebsiteHelper.Properties.Resources.Config_php);
-            Pri.LongPath.File.AppendAllText(ProjectPath + "\\Route\\RouteConfig.php", "\n//CHECKSUM:" + CalculateChecksum(WebsiteHelper.Properties.Resources.Config_php));
+            Pri.LongPath.File.WriteAllText(Path.Combine(ProjectPath, "Route", "RouteConfig.php"), WebsiteHelper.Properties.Resources.Config_php);
+            Pri.LongPath.File.AppendAllText(Path.Combine(ProjectPath, "Route", "RouteConfig.php"), "\n//CHECKSUM:" + CalculateChecksum(WebsiteHelper.Properties.Resources.Config_php));
 
-            Pri.LongPath.File.WriteAllText(ProjectPath + "\\Route\\Route.php", WebsiteHelper.Properties.Resources.Route_php);
-            Pri.LongPath.File.AppendAllText(ProjectPath + "\\Route\\Route.php", "\n//CHECKSUM:" + CalculateChecksum(WebsiteHelper.Properties.Resources.Route_php));
+            Pri.LongPath.File.WriteAllText(Path.Combine(ProjectPath, "Route", "Route.php"), WebsiteHelper.Properties.Resources.Route_php);
+            Pri.LongPath.File.AppendAllText(Path.Combine(ProjectPath, "Route", "Route.php"), "\n//CHECKSUM:" + CalculateChecksum(WebsiteHelper.Properties.Resources.Route_php));
 
             var htaccess = WebsiteHelper.Properties.Resources.htaccess;
 
@@ -1159,8 +1159,8 @@ namespace WebsiteHelper
             {
                 htaccess = htaccess.Replace("{HtmlRedirects}", "");
             }
-            Pri.LongPath.File.WriteAllText(ProjectPath + "\\.htaccess", htaccess);
-            Pri.LongPath.File.AppendAllText(ProjectPath + "\\.htaccess", "\n#CHECKSUM:" + CalculateChecksum(htaccess));
+            Pri.LongPath.File.WriteAllText(Path.Combine(ProjectPath, ".htaccess"), htaccess);
+            Pri.LongPath.File.AppendAllText(Path.Combine(ProjectPath, ".htaccess"), "\n#CHECKSUM:" + CalculateChecksum(htaccess));
 
 
             StringBuilder sb = new StringBuilder();
@@ -1272,8 +1272,8 @@ namespace WebsiteHelper
             sb.AppendLine("");
             sb.AppendLine("Route::run();");
 
-            Pri.LongPath.File.WriteAllText(ProjectPath + "\\Route\\Engine.php", sb.ToString());
-            Pri.LongPath.File.AppendAllText(ProjectPath + "\\Route\\Engine.php", "\n//CHECKSUM:" + CalculateChecksum(sb.ToString()));
+            Pri.LongPath.File.WriteAllText(Path.Combine(ProjectPath, "Route", "Engine.php"), sb.ToString());
+            Pri.LongPath.File.AppendAllText(Path.Combine(ProjectPath, "Route", "Engine.php"), "\n//CHECKSUM:" + CalculateChecksum(sb.ToString()));
         }
 
         private void replaceLinksInFiles()
@@ -1285,7 +1285,7 @@ namespace WebsiteHelper
                 if (!file.EndsWith(".html") && !file.EndsWith(".php") && !file.EndsWith("sitemap.xml")) continue;
                 var filepath = file.Replace(ProjectPath, "");
 
-                if (filepath == "\\Route\\Engine.php" || filepath == "\\Route\\RouteConfig.php" || filepath == "\\index - descriptions.php" || filepath == "\\Route\\Route.php")
+                if (filepath.Replace(Path.DirectorySeparatorChar, '\\') == "\\Route\\Engine.php" || filepath.Replace(Path.DirectorySeparatorChar, '\\') == "\\Route\\RouteConfig.php" || filepath.Replace(Path.DirectorySeparatorChar, '\\') == "\\index - descriptions.php" || filepath.Replace(Path.DirectorySeparatorChar, '\\') == "\\Route\\Route.php")
                 {
                     continue;
                 }
@@ -1740,7 +1740,7 @@ namespace WebsiteHelper
 
         private void cleanMobirise()
         {
-            var files = GetFiles(ProjectPath).Select(x => new { Old = x, New = x.Replace("\\mobirise\\", "\\fenrilin\\").Replace("\\mobirise-", "\\").Replace("\\mbr-", "\\").Replace(".js", ".min.js").Replace(".css", ".min.css").Replace(".min.min", ".min") }).Select(x => new { Old = x.Old, New = x.New, OldWeb = x.Old.Replace(ProjectPath, "").Replace('\\', '/').Substring(1), NewWeb = x.New.Replace(ProjectPath, "").Replace('\\', '/').Substring(1) }).ToList();
+            var files = GetFiles(ProjectPath).Select(x => new { Old = x, New = x.Replace($"{Path.DirectorySeparatorChar}mobirise{Path.DirectorySeparatorChar}", $"{Path.DirectorySeparatorChar}fenrilin{Path.DirectorySeparatorChar}").Replace($"{Path.DirectorySeparatorChar}mobirise-", $"{Path.DirectorySeparatorChar}").Replace($"{Path.DirectorySeparatorChar}mbr-", $"{Path.DirectorySeparatorChar}").Replace(".js", ".min.js").Replace(".css", ".min.css").Replace(".min.min", ".min") }).Select(x => new { Old = x.Old, New = x.New, OldWeb = x.Old.Replace(ProjectPath, "").Replace('\\', '/').Substring(1), NewWeb = x.New.Replace(ProjectPath, "").Replace('\\', '/').Substring(1) }).ToList();
             if (projectSettings.CleanMobiriseProject)
             {
                 consoleLog.AppendText(Environment.NewLine + "Clean Mobirise");
@@ -1750,7 +1750,7 @@ namespace WebsiteHelper
                     if (file.Old != file.New)
                     {
                         if (Pri.LongPath.File.Exists(file.New)) Pri.LongPath.File.Delete(file.New);
-                        else Pri.LongPath.Directory.CreateDirectory(file.New.Substring(0, file.New.LastIndexOf('\\')));
+                        else Pri.LongPath.Directory.CreateDirectory(file.New.Substring(0, file.New.LastIndexOf(Path.DirectorySeparatorChar)));
                         Pri.LongPath.File.Copy(file.Old, file.New);
 
                         consoleLog.AppendText(Environment.NewLine + "Moved " + file.Old.Replace(ProjectPath, "") + " to " + file.New.Replace(ProjectPath, ""));
@@ -1806,8 +1806,8 @@ namespace WebsiteHelper
                     string oldedFileWithoutDirectory = differentFile.OldWeb.Substring(differentFile.OldWeb.LastIndexOf('/') + 1);
                     string newFileWithoutDirectory = differentFile.NewWeb.Substring(differentFile.NewWeb.LastIndexOf('/') + 1);
 
-                    string oldDirectory = differentFile.New.Substring(0, differentFile.New.LastIndexOf('\\'));
-                    string currentDirectory = file.Substring(0, file.LastIndexOf('\\'));
+                    string oldDirectory = differentFile.New.Substring(0, differentFile.New.LastIndexOf(Path.DirectorySeparatorChar));
+                    string currentDirectory = file.Substring(0, file.LastIndexOf(Path.DirectorySeparatorChar));
 
                     if (oldedFileWithoutDirectory != newFileWithoutDirectory && currentDirectory == oldDirectory)
                     {
@@ -1842,12 +1842,12 @@ namespace WebsiteHelper
                         .Replace(@"$senderName = ""Fenrilin"";", $@"$senderName = ""{websiteNameValue.Text}"";")
                         .Replace(@"senderEmail = ""info@fenrilin.ch"";", $@"senderEmail = ""{websiteContactEmailValue.Text}"";");
 
-                    Pri.LongPath.File.WriteAllText(ProjectPath + "\\mailscript.php", phpEmailScript);
+                    Pri.LongPath.File.WriteAllText(Path.Combine(ProjectPath, "mailscript.php"), phpEmailScript);
 
-                    Pri.LongPath.File.WriteAllBytes(ProjectPath + "\\PHPMailer-5.2-stable.zip", WebsiteHelper.Properties.Resources.PHPMailer_5_2_stable);
-                    if (Pri.LongPath.Directory.Exists(ProjectPath + "\\PHPMailer-5.2-stable")) Pri.LongPath.Directory.Delete(ProjectPath + "\\PHPMailer-5.2-stable", true);
-                    ZipFile.ExtractToDirectory(ProjectPath + "\\PHPMailer-5.2-stable.zip", ProjectPath);
-                    Pri.LongPath.File.Delete(ProjectPath + "\\PHPMailer-5.2-stable.zip");
+                    Pri.LongPath.File.WriteAllBytes(Path.Combine(ProjectPath, "PHPMailer-5.2-stable.zip"), WebsiteHelper.Properties.Resources.PHPMailer_5_2_stable);
+                    if (Pri.LongPath.Directory.Exists(Path.Combine(ProjectPath, "PHPMailer-5.2-stable"))) Pri.LongPath.Directory.Delete(Path.Combine(ProjectPath, "PHPMailer-5.2-stable"), true);
+                    ZipFile.ExtractToDirectory(Path.Combine(ProjectPath, "PHPMailer-5.2-stable.zip"), ProjectPath);
+                    Pri.LongPath.File.Delete(Path.Combine(ProjectPath, "PHPMailer-5.2-stable.zip"));
                 }
 
             }
@@ -2057,14 +2057,14 @@ namespace WebsiteHelper
             var files = GetFiles(ProjectPath, new List<string> { ".jpg", ".jpeg", ".png", ".gif" });
 
             long totalSaved = 0;
-            foreach (var file in files.Where(x => !x.Contains("favicon") && !x.Contains("\\Original-")))
+            foreach (var file in files.Where(x => !x.Contains("favicon") && !x.Contains($"{Path.DirectorySeparatorChar}Original-")))
             {
                 consoleLog.AppendText(Environment.NewLine + $"Optimize: {file.Replace(ProjectPath, "")}");
 
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(file);
 
                 long oldSize = fileInfo.Length;
-                string fileOld = file.Insert(file.LastIndexOf("\\") + 1, "Original-");
+                string fileOld = file.Insert(file.LastIndexOf(Path.DirectorySeparatorChar) + 1, "Original-");
                 if (System.IO.File.Exists(fileOld)) System.IO.File.Delete(fileOld);
                 System.IO.File.Copy(file, fileOld);
 
