@@ -1050,6 +1050,7 @@ namespace WebsiteHelper
                     {
                         ueConfig.UrlControl.Visible = false;
                     }
+                    SetSettingValue(ueConfig.UrlControl.Name, ueConfig.UrlControl.Text + (checkBox.Checked ? "" : "|IGNORE"));
                 }
             }
         }
@@ -1590,7 +1591,7 @@ namespace WebsiteHelper
             {
                 try
                 {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://closure-compiler.appspot.com/compile");
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Properties.Settings.Default.ClosureCompilerUrl);
                     request.Method = "POST";
                     string postdata = "js_code=" + HttpUtility.UrlEncode(js) + "&compilation_level=SIMPLE_OPTIMIZATIONS&output_info=compiled_code&output_format=text";
                     byte[] postdatabytes = Encoding.UTF8.GetBytes(postdata);
@@ -1628,7 +1629,7 @@ namespace WebsiteHelper
             {
                 try
                 {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://javascript-minifier.com/raw");
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Properties.Settings.Default.JavascriptMinifierUrl);
                     request.Method = "POST";
                     string postdata = $"input={HttpUtility.UrlEncode(js)}";
                     byte[] postdatabytes = Encoding.UTF8.GetBytes(postdata);
@@ -1775,7 +1776,7 @@ namespace WebsiteHelper
                 foreach (var file in files.Where(x => x.New.EndsWith(".min.js") && !x.Old.EndsWith(".min.js")))
                 {
                     consoleLog.AppendText(Environment.NewLine + "Minifiy " + file.New.Replace(ProjectPath, ""));
-                    string js = Pri.LongPath.File.ReadAllText(file.New);
+                    string js = Pri.LongPath.File.ReadAllText(file.Old);
                     js = MinifyJs(js);
                     Pri.LongPath.File.WriteAllText(file.New, js);
                 }
@@ -1786,7 +1787,7 @@ namespace WebsiteHelper
                 foreach (var file in files.Where(x => x.New.EndsWith(".min.css") && !x.Old.EndsWith(".min.css")))
                 {
                     consoleLog.AppendText(Environment.NewLine + "Minifiy " + file.New.Replace(ProjectPath, ""));
-                    string css = Pri.LongPath.File.ReadAllText(file.New);
+                    string css = Pri.LongPath.File.ReadAllText(file.Old);
                     css = MinifyCss(css);
                     Pri.LongPath.File.WriteAllText(file.New, css);
                 }

@@ -30,5 +30,21 @@ namespace WebsiteHelper.Properties
             get { return ((string)(this["PublisherUrl"])); }
             set { this["PublisherUrl"] = value; }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://closure-compiler.appspot.com/compile")]
+        public string ClosureCompilerUrl
+        {
+            get { return ((string)(this["ClosureCompilerUrl"])); }
+            set { this["ClosureCompilerUrl"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://javascript-minifier.com/raw")]
+        public string JavascriptMinifierUrl
+        {
+            get { return ((string)(this["JavascriptMinifierUrl"])); }
+            set { this["JavascriptMinifierUrl"] = value; }
+        }
     }
 }
