@@ -1670,7 +1670,7 @@ namespace WebsiteHelper
             var removeComments = new Regex(@"<!--(.*?)-->");
             var removeMobirise = new Regex(@"(https?://)?mobirise\.co[^ ""<\n',]*", RegexOptions.IgnoreCase);
             var removeMobirise2 = new Regex(@"(https?://)?mobiri\.se[^ ""<\n',]*", RegexOptions.IgnoreCase);
-            var removeMobirise3 = new Regex(@"[^/]mobirise[^/]", RegexOptions.IgnoreCase);
+            var removeMobirise3 = new Regex(@"(?<=[^/])mobirise(?=[^/])", RegexOptions.IgnoreCase);
 
             html = removeMobirise.Replace(html, Properties.Settings.Default.PublisherUrl);
             html = removeMobirise2.Replace(html, Properties.Settings.Default.PublisherUrl);
@@ -1869,7 +1869,7 @@ namespace WebsiteHelper
             string preloadFontFiles = "";
             if (projectSettings.PreloadFonts)
             {
-                var fontFiles = GetFiles(ProjectPath, new List<string> { ".ttf", "woff", "woff2" });
+                var fontFiles = GetFiles(ProjectPath, new List<string> { ".ttf", ".woff", ".woff2" });
                 foreach (var fontFile in fontFiles.Where(x => !x.ToLower().Contains("mobirise")))
                 {
                     preloadFontFiles += $@"<link rel=""preload"" href=""{fontFile.Replace(ProjectPath, "").Replace('\\', '/')}"" as=""font"">" + Environment.NewLine;

@@ -69,12 +69,12 @@ namespace WebsiteHelper.Tests
         public static string Create()
         {
             string folder = Path.Combine(Path.GetTempPath(), "site-" + Guid.NewGuid().ToString("N"));
-            Write(folder, "index.html", "<html><head><title>Home</title><link rel=\"canonical\" href=\"./index.html\"><link rel=\"stylesheet\" href=\"mobirise/style.css\"></head><body><a href=\"about.html\">About</a> <a href=\"sub/page.html\">Page</a> Made with <a href=\"https://mobirise.com\">Mobirise</a><script src=\"mobirise/x.js\"></script></body></html>");
+            Write(folder, "index.html", "<html  ><head><title>Home</title><link rel=\"canonical\" href=\"./index.html\"><link rel=\"stylesheet\" href=\"mobirise/style.css\"></head><body><a href=\"about.html\">About</a> <a href=\"sub/page.html\">Page</a> Made with <a href=\"https://mobirise.com\">Mobirise</a><script src=\"mobirise/x.js\"></script></body></html>");
             Write(folder, "about.html", "<html><head><title>About</title></head><body>About page <a href=\"index.html#top\">Home</a></body></html>");
             Write(folder, "sub/page.html", "<html><head><title>Page</title><link href=\"../mobirise/style.css\" rel=\"stylesheet\"></head><body>Sub page <img src=\"pic.png\"></body></html>");
             Write(folder, "mobirise/x.js", "// the script\nfunction  add(first, second)\n{\n    return first + second;\n}\nadd(1, 2);\n");
             Write(folder, "mobirise/style.css", "/* the style */\nbody {\n    color: #000000;\n    margin: 0px;\n}\n");
-            Write(folder, "assets/formoid/formoid.js", "var API_URL = ('https:' == location.protocol ? 'https:' : 'http:') + '//formoid.net/api/push';\nfunction send(data) { return API_URL + data; }\n");
+            Write(folder, "assets/formoid/formoid.min.js", "var API_URL = ('https:' == location.protocol ? 'https:' : 'http:') + '//formoid.net/api/push';\nfunction send(data) { return API_URL + data; }\n");
             Write(folder, "assets/fonts/font.ttf", "font");
             Write(folder, "sitemap.xml", "<urlset><url><loc>https://example.com/about.html</loc></url></urlset>");
             return folder;
