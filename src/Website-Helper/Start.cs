@@ -1409,7 +1409,8 @@ namespace WebsiteHelper
 
         private void FileControl_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            Process.Start(ProjectPath + e.Link.Name);
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", $"\"{ProjectPath + e.Link.Name}\"");
+            else Process.Start(ProjectPath + e.Link.Name);
         }
 
         private string CalculateChecksum(string dataToCalculate)
@@ -2129,7 +2130,7 @@ namespace WebsiteHelper
 
         private void Start_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Control&&e.KeyValue == 69)
+            if (e.Control&&e.KeyCode == Keys.E)
             {
                 SettingsDialog settingsDialog = new SettingsDialog();
                 settingsDialog.ShowDialog();

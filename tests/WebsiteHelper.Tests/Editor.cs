@@ -43,8 +43,8 @@ namespace WebsiteHelper.Tests
 
         public void Save() => Click("Save");
 
-        /// <summary>Clicks the button with this text in the next message box that opens.</summary>
-        public static void Answer(string button)
+        /// <summary>Clicks the button with this text in the next message box or settings dialog that opens, after filling it in.</summary>
+        public static void Answer(string button, Action<Form> fill = null)
         {
             var timer = new Timer { Interval = 50 };
             timer.Tick += (sender, e) =>
@@ -52,6 +52,7 @@ namespace WebsiteHelper.Tests
                 var box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "MessageBoxForm" || x is SettingsDialog);
                 if (box == null) return;
                 timer.Dispose();
+                fill?.Invoke(box);
                 box.Controls.OfType<Button>().First(x => x.Text == button).PerformClick();
             };
             timer.Start();

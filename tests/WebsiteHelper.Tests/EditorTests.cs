@@ -3,6 +3,8 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using WebsiteHelper.Properties;
 using Xunit;
@@ -114,6 +116,22 @@ namespace WebsiteHelper.Tests
         }
 
         [Fact]
+        public void APageLinkOpensThePageFileWithTheSystem()
+        {
+            string site = Site.Create(), bin = Directory.CreateDirectory(site + "-bin").FullName, opened = Path.Combine(bin, "opened");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + opened + "\n");
+            Site.Run("chmod", "+x xdg-open", bin);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            using (var editor = Editor.Open(Path.Combine(site, "site.whc")))
+            {
+                var link = editor.Form.Controls.OfType<LinkLabel>().First(x => x.Text == Site.Page("about.html"));
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+            }
+            for (int i = 0; i < 50 && !File.Exists(opened); i++) Thread.Sleep(100);
+            Assert.Equal(Path.Combine(site, "about.html"), File.ReadAllText(opened).Trim());
+        }
+
+        [Fact]
         public void CancelClosesTheWindowAfterConfirming()
         {
             using (var editor = Editor.Open(Path.Combine(Site.Create(), "site.whc")))
@@ -152,6 +170,7 @@ namespace WebsiteHelper.Tests
             Assert.Equal("contact@example.com", (string)saved["WebsiteSettings"]["ContactSender"]);
             Assert.Equal("/about-us", (string)saved["UrlSettings"][Site.Page("about.html")]);
             Assert.Equal("Not found", (string)saved["ErrorSettings"]["Value"]);
+            Settings.Default.Reload();
             Assert.Equal(Path.ChangeExtension(project, ".whc"), Settings.Default.RecentProjects);
         }
     }
