@@ -429,7 +429,7 @@ namespace WebsiteHelper
 
                 urlEngineConfig.FileControl = new LinkLabel();
                 urlEngineConfig.FileControl.Size = new System.Drawing.Size(375, 20);
-                urlEngineConfig.FileControl.TextAlign = ContentAlignment.MiddleRight;
+                urlEngineConfig.FileControl.TextAlign = Environment.OSVersion.Platform == PlatformID.Unix ? ContentAlignment.MiddleLeft : ContentAlignment.MiddleRight;
                 urlEngineConfig.FileControl.Text = path;
                 urlEngineConfig.FileControl.Location = new Point(10, by);
                 urlEngineConfig.FileControl.LinkClicked += FileControl_LinkClicked;
@@ -437,7 +437,7 @@ namespace WebsiteHelper
                 urlEngineConfig.FileControl.LinkColor = Color.Black;
                 urlEngineConfig.FileControl.BackColor = Color.White;
                 urlEngineConfig.FileControl.Font = font;
-                urlEngineConfig.FileControl.Links.Add(new LinkLabel.Link { LinkData = file, Name = path });
+                urlEngineConfig.FileControl.Links.Add(new LinkLabel.Link(0, path.Length) { LinkData = file, Name = path });
                 Controls.Add(urlEngineConfig.FileControl);
 
                 urlEngineConfig.UrlControl = new MaterialSingleLineTextField();

@@ -125,7 +125,8 @@ namespace WebsiteHelper.Tests
             using (var editor = Editor.Open(Path.Combine(site, "site.whc")))
             {
                 var link = editor.Form.Controls.OfType<LinkLabel>().First(x => x.Text == Site.Page("about.html"));
-                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                foreach (var mouse in new[] { "OnMouseDown", "OnMouseUp" })
+                    typeof(LinkLabel).GetMethod(mouse, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, link.Height / 2, 0) });
             }
             for (int i = 0; i < 50 && !File.Exists(opened); i++) Thread.Sleep(100);
             Assert.Equal(Path.Combine(site, "about.html"), File.ReadAllText(opened).Trim());
