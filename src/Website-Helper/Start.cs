@@ -1140,7 +1140,7 @@ namespace WebsiteHelper
                 htaccess += Environment.NewLine + "ExpiresByType application/x-font-woff A31536000";
                 htaccess += Environment.NewLine + "ExpiresByType application/x-font-woff2 A31536000";
                 htaccess += Environment.NewLine;
-                htaccess += Environment.NewLine + "<FilesMatch \"\\.(gif¦jpe?g¦png¦ico¦css¦js¦swf)$\">";
+                htaccess += Environment.NewLine + "<FilesMatch \"\\.(gif|jpe?g|png|ico|css|js|swf)$\">";
                 htaccess += Environment.NewLine + "Header set Cache-Control \"public\"";
                 htaccess += Environment.NewLine + "</FilesMatch>";
                 htaccess += Environment.NewLine + Environment.NewLine + WebsiteHelper.Properties.Resources.htaccess;

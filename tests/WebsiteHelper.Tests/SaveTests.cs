@@ -64,6 +64,7 @@ namespace WebsiteHelper.Tests
                 Assert.Contains("ini_set('display_errors', 1);", engine);
                 Assert.Contains("include($_SERVER['DOCUMENT_ROOT'].'/404.html');", engine);
                 Assert.Contains("ExpiresActive On", htaccess);
+                Assert.Contains("<FilesMatch \"\\.(gif|jpe?g|png|ico|css|js|swf)$\">", htaccess);
                 Assert.Contains("Redirect 302 /about.html /about", htaccess);
 
                 editor.Check("UseAlwaysWWW", false);
