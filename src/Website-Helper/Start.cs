@@ -1197,9 +1197,9 @@ namespace WebsiteHelper
             {
                 sb.AppendLine("$https_set = $_SERVER['HTTPS'] ?? false;");
                 sb.AppendLine("$protocol = ($https_set === 'on') ? \"https://\" : \"http://\";");
-                sb.AppendLine("if (substr($_SERVER['HTTP_HOST'], 0, 4) === 'www.') {");
+                sb.AppendLine("if (substr($_SERVER['HTTP_HOST'], 0, 4) !== 'www.') {");
                 sb.AppendLine("    header('HTTP/1.1 301 Moved Permanently');");
-                sb.AppendLine("    header('Location: ' . $protocol . $_SERVER['HTTP_HOST'] . $_SERVER['REQUEST_URI']);");
+                sb.AppendLine("    header('Location: ' . $protocol . 'www.' . $_SERVER['HTTP_HOST'] . $_SERVER['REQUEST_URI']);");
                 sb.AppendLine("    exit;");
                 sb.AppendLine("}");
             }

@@ -20,7 +20,7 @@ namespace WebsiteHelper.Tests
 
         static string Php(string site, string code) => Site.Run("php", $"-r \"{code}\"", site);
 
-        static string Request(string site, string uri) => Php(Path.Combine(site, "Route"), $"$_SERVER['REQUEST_URI'] = '{uri}'; include 'Engine.php';");
+        static string Request(string site, string uri, string host = "www.school.example") => Php(Path.Combine(site, "Route"), $"$_SERVER['HTTP_HOST'] = '{host}'; $_SERVER['REQUEST_URI'] = '{uri}'; include 'Engine.php';");
 
         [Fact]
         public void SaveWritesTheRoutingFilesWithChecksumsAndTheEngineServesPagesByUrl()
@@ -93,6 +93,7 @@ namespace WebsiteHelper.Tests
             Assert.Contains("$possibleLanguages = array(\"de\", \"en\");", multi);
             Assert.Contains("$lang = \"de\";", multi);
             Assert.Contains("English", Request(site, "/en/index"));
+            Assert.DoesNotContain("English", Request(site, "/en/index", "school.example"));
         }
 
         [Fact]
