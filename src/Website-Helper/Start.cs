@@ -2025,8 +2025,7 @@ namespace WebsiteHelper
                         }
                     }
 
-                    string href = cssMatch.Groups[1].Value;
-                    if (href.StartsWith(" rel=")) href = cssMatch.Groups[2].Value;
+                    string href = cssMatch.Groups[2].Value;
 
                     string newDiv = Guid.NewGuid().ToString();
                     newContentEnd.AppendLine("    loadStyle('" + href + "', '" + newDiv + "');");

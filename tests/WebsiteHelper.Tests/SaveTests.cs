@@ -232,6 +232,7 @@ namespace WebsiteHelper.Tests
             Assert.Matches(@"loadStyle\('mobirise/style\.css\?v=[0-9A-F]{2}', '[-0-9a-f]{36}'\);", index);
             Assert.DoesNotContain("<script src=", index);
             Assert.DoesNotContain("loader-div-lazy", index);
+            Assert.Contains("loadStyle('../mobirise/style.css', '", Site.Read(site, "sub/page.html"));
         }
 
         [Fact]
