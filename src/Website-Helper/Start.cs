@@ -1237,7 +1237,7 @@ namespace WebsiteHelper
                 sb.AppendLine("\t    }");
                 sb.AppendLine("\t    else");
                 sb.AppendLine("\t    {");
-                sb.AppendLine($"\t     $lang = \"{ defaultLanguage.Text}\";");
+                sb.AppendLine($"\t     $lang = \"{PhpString(defaultLanguage.Text, '"')}\";");
                 sb.AppendLine("\t    }");
                 sb.AppendLine("\t   }");
                 sb.AppendLine("    ");
@@ -1247,9 +1247,9 @@ namespace WebsiteHelper
             foreach (var url in projectSettings.UrlSettings.Where(x => !x.Value.EndsWith("|IGNORE")))
             {
                 sb.AppendLine("");
-                sb.AppendLine("Route::add('" + url.Value + "',function(){");
+                sb.AppendLine("Route::add('" + PhpString(url.Value) + "',function(){");
                 sb.AppendLine("\t//Call Html Page");
-                sb.AppendLine("\tinclude('../" + url.Key.Replace('\\', '/').TrimStart('/') + "');");
+                sb.AppendLine("\tinclude('../" + PhpString(url.Key.Replace('\\', '/').TrimStart('/')) + "');");
                 sb.AppendLine("});");
             }
 
@@ -1262,9 +1262,9 @@ namespace WebsiteHelper
                 sb.AppendLine("\t//Send 404 Header");
                 sb.AppendLine("\theader(\"HTTP/1.0 404 Not Found\");");
                 if (projectSettings.ErrorSettings.ErrorSettingType == ErrorSettingType.Url)
-                    sb.AppendLine("\tinclude($_SERVER['DOCUMENT_ROOT'].'/" + projectSettings.ErrorSettings.Value.TrimStart('/').Replace('\\', '/') + "');");
+                    sb.AppendLine("\tinclude($_SERVER['DOCUMENT_ROOT'].'/" + PhpString(projectSettings.ErrorSettings.Value.TrimStart('/').Replace('\\', '/')) + "');");
                 else
-                    sb.AppendLine("\techo'" + projectSettings.ErrorSettings.Value + "';");
+                    sb.AppendLine("\techo'" + PhpString(projectSettings.ErrorSettings.Value) + "';");
                 sb.AppendLine("");
                 sb.AppendLine("});");
             }
@@ -1427,6 +1427,12 @@ namespace WebsiteHelper
 
             return checksum.ToString("X2");
 
+        }
+
+        private static string PhpString(string text, char quote = '\'')
+        {
+            text = text.Replace("\\", "\\\\").Replace(quote.ToString(), "\\" + quote);
+            return quote == '"' ? text.Replace("$", "\\$") : text;
         }
 
         protected override void Dispose(bool disposing)
@@ -1839,10 +1845,10 @@ namespace WebsiteHelper
 
                     string phpEmailScript = WebsiteHelper.Properties.Resources.mailscript_php;
 
-                    phpEmailScript = phpEmailScript.Replace(@"$empfaengerName = ""Fenrilin"";", $@"$empfaengerName = ""{websiteNameValue.Text}"";")
-                        .Replace(@"empfaengerEmail = ""info@fenrilin.ch"";", $@"empfaengerEmail = ""{websiteEmailValue.Text}"";")
-                        .Replace(@"$senderName = ""Fenrilin"";", $@"$senderName = ""{websiteNameValue.Text}"";")
-                        .Replace(@"senderEmail = ""info@fenrilin.ch"";", $@"senderEmail = ""{websiteContactEmailValue.Text}"";");
+                    phpEmailScript = phpEmailScript.Replace(@"$empfaengerName = ""Fenrilin"";", $@"$empfaengerName = ""{PhpString(websiteNameValue.Text, '"')}"";")
+                        .Replace(@"empfaengerEmail = ""info@fenrilin.ch"";", $@"empfaengerEmail = ""{PhpString(websiteEmailValue.Text, '"')}"";")
+                        .Replace(@"$senderName = ""Fenrilin"";", $@"$senderName = ""{PhpString(websiteNameValue.Text, '"')}"";")
+                        .Replace(@"senderEmail = ""info@fenrilin.ch"";", $@"senderEmail = ""{PhpString(websiteContactEmailValue.Text, '"')}"";");
 
                     Pri.LongPath.File.WriteAllText(Path.Combine(ProjectPath, "mailscript.php"), phpEmailScript);
 

@@ -29,7 +29,7 @@ namespace WebsiteHelper.Tests
             using (var editor = Editor.Open(Path.Combine(site, "site.whc")))
             {
                 editor.Form.Controls.OfType<MaterialRadioButton>().First(x => x.Text == "Text").Checked = true;
-                editor.Type("ErrorSettings.Value", "Nothing here");
+                editor.Type("ErrorSettings.Value", "Nothing's here");
                 editor.Save();
             }
 
@@ -41,7 +41,7 @@ namespace WebsiteHelper.Tests
             Assert.Matches(@"RewriteRule .*Route/Engine\.php[^\n]*\s+#CHECKSUM:[0-9A-F]{2}$", Site.Read(site, ".htaccess"));
             Assert.Contains("About page", Request(site, "/about"));
             Assert.Contains("Sub page", Request(site, "/sub/page?x=1"));
-            Assert.Equal("Nothing here", Request(site, "/nowhere").Trim());
+            Assert.Equal("Nothing's here", Request(site, "/nowhere").Trim());
         }
 
         [Fact]
@@ -194,7 +194,7 @@ namespace WebsiteHelper.Tests
             Settings.Default.ClosureCompilerUrl = Minifier + "/compile";
             using (var editor = Editor.Open(Path.Combine(site, "site.whc")))
             {
-                editor.Type("WebsiteSettings.Name", "My Site");
+                editor.Type("WebsiteSettings.Name", "My \"Site\"");
                 editor.Type("WebsiteSettings.Email", "info@example.com");
                 editor.Type("WebsiteSettings.ContactSender", "contact@example.com");
                 editor.Check("InsertDirectFrom");
@@ -202,7 +202,7 @@ namespace WebsiteHelper.Tests
             }
             Assert.Contains("var API_URL=\"mailscript.php\"", Site.Read(site, "assets/formoid/formoid.min.js"));
             string mailscript = Site.Read(site, "mailscript.php");
-            Assert.Contains("$empfaengerName = \"My Site\";", mailscript);
+            Assert.Contains("$empfaengerName = \"My \\\"Site\\\"\";", mailscript);
             Assert.Contains("$empfaengerEmail = \"info@example.com\";", mailscript);
             Assert.Contains("$senderEmail = \"contact@example.com\";", mailscript);
             Assert.False(File.Exists(Path.Combine(site, "PHPMailer-5.2-stable.zip")));
