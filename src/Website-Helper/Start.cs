@@ -1402,7 +1402,7 @@ namespace WebsiteHelper
         }
         private List<string> GetFiles(string path, List<string> possibleEndings)
         {
-            List<string> files = Pri.LongPath.Directory.GetFiles(path).Where(x => possibleEndings.Contains(x.Substring(x.LastIndexOf('.')))).ToList();
+            List<string> files = Pri.LongPath.Directory.GetFiles(path).Where(x => possibleEndings.Contains(Path.GetExtension(x))).ToList();
             foreach (var directory in Pri.LongPath.Directory.GetDirectories(path)) files.AddRange(GetFiles(directory, possibleEndings));
             return files;
         }

@@ -17,6 +17,7 @@ namespace WebsiteHelper.Tests
         public void CreatingAProjectListsThePagesOfItsFolderWithProposedUrlsButNotTheFilesSaveWrites()
         {
             string site = Site.Create();
+            Site.Write(site, "LICENSE", "MIT");
             using (var editor = Editor.Open(Path.Combine(site, "first.whc"))) editor.Save();
             Assert.True(File.Exists(Path.Combine(site, "Route", "Engine.php")) && File.Exists(Path.Combine(site, ".htaccess")));
 
