@@ -134,7 +134,7 @@ namespace WebsiteHelper
             if (ApplicationDeployment.IsNetworkDeployed && updateInfo != null)
             {
                 DialogResult update = MessageBox.Show(
-                    $"You are currently on version '{Version}', do you want to update to the following version?{Environment.NewLine}{Environment.NewLine}{updateInfo.AvailableVersion} => {((updateInfo.UpdateSizeBytes / 1000 / 1000).ToString("0.0"))}MB{Environment.NewLine}{Environment.NewLine}Application will be restarted.", "Start Update?",
+                    $"You are currently on version '{Version}', do you want to update to the following version?{Environment.NewLine}{Environment.NewLine}{updateInfo.AvailableVersion} => {((updateInfo.UpdateSizeBytes / 1000d / 1000).ToString("0.0"))}MB{Environment.NewLine}{Environment.NewLine}Application will be restarted.", "Start Update?",
                     MessageBoxButtons.YesNo);
                 if (update == DialogResult.Yes)
                 {
@@ -1309,7 +1309,7 @@ namespace WebsiteHelper
                     }
                     else
                     {
-                        var urlMatcher = new Regex("href=\"\\/?" + newHref + "(#[^\"]+)?\"");
+                        var urlMatcher = new Regex("href=\"\\/?" + Regex.Escape(newHref) + "(#[^\"]+)?\"");
                         content = urlMatcher.Replace(content, "href=\"" + urlEnd + "$1\"");
                         if (!string.IsNullOrWhiteSpace(oldUrl) && !(newHref == oldUrl))
                         {
@@ -2080,7 +2080,7 @@ namespace WebsiteHelper
                 var imageInfo = new MagickImageInfo(file);
                 using (var image = new MagickImage(file))
                 {
-                    if (!(imageInfo.ColorSpace == ColorSpace.sRGB || imageInfo.ColorSpace == ColorSpace.sRGB || imageInfo.ColorSpace == ColorSpace.sRGB))
+                    if (!(imageInfo.ColorSpace == ColorSpace.sRGB || imageInfo.ColorSpace == ColorSpace.RGB || imageInfo.ColorSpace == ColorSpace.Gray))
                     {
                         image.SetProfile(ColorProfile.USWebCoatedSWOP);
                         image.SetProfile(ColorProfile.SRGB);
