@@ -1487,14 +1487,10 @@ namespace WebsiteHelper
             {
                 ftprequest.ContentLength = fs.Length;
 
-                Stream requestStream = ftprequest.GetRequestStream();
-                fs.CopyTo(requestStream);
-                requestStream.Close();
+                using (Stream requestStream = ftprequest.GetRequestStream()) fs.CopyTo(requestStream);
 
-                FtpWebResponse response = (FtpWebResponse)ftprequest.GetResponse();
-                Console.WriteLine("Upload File Complete, status {0}", response.StatusDescription);
-
-                response.Close();
+                using (FtpWebResponse response = (FtpWebResponse)ftprequest.GetResponse())
+                    Console.WriteLine("Upload File Complete, status {0}", response.StatusDescription);
             }
         }
 
@@ -1529,14 +1525,14 @@ namespace WebsiteHelper
             catch (WebException ex)
             {
                 FtpWebResponse response = (FtpWebResponse)ex.Response;
-                if (response.StatusCode ==
+                if (response?.StatusCode ==
                     FtpStatusCode.ActionNotTakenFileUnavailable)
                 {
                     response.Close();
                     createdFtpDirectories.Add(directory);
                     return true;
                 }
-                response.Close();
+                response?.Close();
                 return false;
             }
         }
