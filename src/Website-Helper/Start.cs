@@ -1601,23 +1601,27 @@ namespace WebsiteHelper
                     request.ContentType = "application/x-www-form-urlencoded";
                     request.ContentLength = postdatabytes.Length;
                     request.Timeout = 180000;
-                    Stream stream = request.GetRequestStream();
-                    stream.Write(postdatabytes, 0, postdatabytes.Length);
-                    stream.Close();
+                    using (Stream stream = request.GetRequestStream()) stream.Write(postdatabytes, 0, postdatabytes.Length);
 
-                    WebResponse response = request.GetResponse();
-                    stream = response.GetResponseStream();
-                    string minified = "";
-                    if (stream != null)
+                    using (WebResponse response = request.GetResponse())
                     {
-                        StreamReader reader = new StreamReader(stream);
-                        minified = reader.ReadToEnd();
-                        reader.Close();
-                        stream.Close();
+                        Stream stream = response.GetResponseStream();
+                        string minified = "";
+                        if (stream != null)
+                        {
+                            StreamReader reader = new StreamReader(stream);
+                            minified = reader.ReadToEnd();
+                            reader.Close();
+                            stream.Close();
+                        }
+                        if (!minified.StartsWith("// Error")) return minified;
+                        return js;
                     }
-                    response.Close();
-                    if (!minified.StartsWith("// Error")) return minified;
-                    return js;
+                }
+                catch (Exception ex) when (!(ex is WebException webException) || webException.Status != WebExceptionStatus.Timeout)
+                {
+                    consoleLog.AppendText($"{Environment.NewLine}{ex.Message}");
+                    break;
                 }
                 catch (Exception)
                 {
@@ -1639,23 +1643,27 @@ namespace WebsiteHelper
                     request.ContentType = "application/x-www-form-urlencoded";
                     request.ContentLength = postdatabytes.Length;
                     request.Timeout = 180000;
-                    Stream stream = request.GetRequestStream();
-                    stream.Write(postdatabytes, 0, postdatabytes.Length);
-                    stream.Close();
+                    using (Stream stream = request.GetRequestStream()) stream.Write(postdatabytes, 0, postdatabytes.Length);
 
-                    WebResponse response = request.GetResponse();
-                    stream = response.GetResponseStream();
-                    string minified = "";
-                    if (stream != null)
+                    using (WebResponse response = request.GetResponse())
                     {
-                        StreamReader reader = new StreamReader(stream);
-                        minified = reader.ReadToEnd();
-                        reader.Close();
-                        stream.Close();
+                        Stream stream = response.GetResponseStream();
+                        string minified = "";
+                        if (stream != null)
+                        {
+                            StreamReader reader = new StreamReader(stream);
+                            minified = reader.ReadToEnd();
+                            reader.Close();
+                            stream.Close();
+                        }
+                        if (!minified.StartsWith("// Error")) return minified;
+                        return js;
                     }
-                    response.Close();
-                    if (!minified.StartsWith("// Error")) return minified;
-                    return js;
+                }
+                catch (Exception ex) when (!(ex is WebException webException) || webException.Status != WebExceptionStatus.Timeout)
+                {
+                    consoleLog.AppendText($"{Environment.NewLine}{ex.Message}");
+                    break;
                 }
                 catch (Exception)
                 {
