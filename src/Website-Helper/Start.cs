@@ -1890,6 +1890,7 @@ namespace WebsiteHelper
             foreach (var file in files)
             {
                 string content = Pri.LongPath.File.ReadAllText(file);
+                if (content.Contains("function loadStyle(href, replaceId)")) continue;
 
                 MatchCollection jsMatches = jsMatcher.Matches(content);
                 MatchCollection cssMatches = cssMatcher.Matches(content);
@@ -2178,6 +2179,7 @@ namespace WebsiteHelper
             foreach (string htmlFile in GetFiles(ProjectPath, new List<string> { ".html" }))
             {
                 string content = System.IO.File.ReadAllText(htmlFile);
+                if (content.Contains("<link rel=\"manifest\" href=\"/manifest.json\">")) continue;
                 string registerScript = $"<body>" + Environment.NewLine + "<script>";
                 registerScript +=
                 "if ('serviceWorker' in navigator) {" +
