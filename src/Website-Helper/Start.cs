@@ -259,11 +259,11 @@ namespace WebsiteHelper
                 projectSettings = new ProjectSettings();
             }
 
-            var hasModifiedFiles = "";
+            var modifiedFiles = "";
             int by = 100;
             if (Pri.LongPath.File.Exists(Path.Combine(projectPath, ".htaccess")))
             {
-                bool modified = false;
+                bool unchanged = false;
                 string htaccess = Pri.LongPath.File.ReadAllText(Path.Combine(projectPath, ".htaccess"));
                 int index = htaccess.IndexOf("\n#CHECKSUM:");
                 if (index >= 0)
@@ -272,9 +272,9 @@ namespace WebsiteHelper
                     string oldChecksum = htaccess.Substring(index).Replace("\n#CHECKSUM:", "");
                     string newChecksum = CalculateChecksum(newContent);
 
-                    if (oldChecksum == newChecksum) modified = true;
+                    if (oldChecksum == newChecksum) unchanged = true;
                 }
-                if (!modified) hasModifiedFiles += $"- {Path.Combine(projectPath, ".htaccess")}\n";
+                if (!unchanged) modifiedFiles += $"- {Path.Combine(projectPath, ".htaccess")}\n";
             }
 
 
@@ -411,7 +411,7 @@ namespace WebsiteHelper
 
                         if (oldChecksum == newChecksum) continue;
                     }
-                    hasModifiedFiles += $"- {path}\n";
+                    modifiedFiles += $"- {path}\n";
                     continue;
                 }
 
@@ -816,9 +816,9 @@ namespace WebsiteHelper
 
             base.Size = new System.Drawing.Size(base.Size.Width, base.Height = by);
 
-            if (!string.IsNullOrEmpty(hasModifiedFiles))
+            if (!string.IsNullOrEmpty(modifiedFiles))
             {
-                DialogResult dr = MessageBox.Show($"This files has ben modified outside:\n{hasModifiedFiles}\nPlease rename or remove them", "Modified files found!!", MessageBoxButtons.OK);
+                DialogResult dr = MessageBox.Show($"This files has ben modified outside:\n{modifiedFiles}\nPlease rename or remove them", "Modified files found!!", MessageBoxButtons.OK);
                 Close();
             }
         }
