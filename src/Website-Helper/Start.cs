@@ -921,11 +921,11 @@ namespace WebsiteHelper
 
         private void SetSettingValue(string name, object value)
         {
-            string jSON = JsonConvert.SerializeObject(projectSettings);
-            dynamic obj = JObject.Parse(jSON);
+            string json = JsonConvert.SerializeObject(projectSettings);
+            dynamic obj = JObject.Parse(json);
             obj = SetProperty(obj, name.Replace("[", ".["), value);
-            jSON = JsonConvert.SerializeObject(obj);
-            projectSettings = JsonConvert.DeserializeObject<ProjectSettings>(jSON);
+            json = JsonConvert.SerializeObject(obj);
+            projectSettings = JsonConvert.DeserializeObject<ProjectSettings>(json);
         }
 
         private object SetProperty(dynamic obj, string name, object value)
@@ -1815,15 +1815,15 @@ namespace WebsiteHelper
                 {
                     content = content.Replace(differentFile.OldWeb, differentFile.NewWeb);
 
-                    string oldedFileWithoutDirectory = differentFile.OldWeb.Substring(differentFile.OldWeb.LastIndexOf('/') + 1);
+                    string oldFileWithoutDirectory = differentFile.OldWeb.Substring(differentFile.OldWeb.LastIndexOf('/') + 1);
                     string newFileWithoutDirectory = differentFile.NewWeb.Substring(differentFile.NewWeb.LastIndexOf('/') + 1);
 
                     string oldDirectory = differentFile.New.Substring(0, differentFile.New.LastIndexOf(Path.DirectorySeparatorChar));
                     string currentDirectory = file.Substring(0, file.LastIndexOf(Path.DirectorySeparatorChar));
 
-                    if (oldedFileWithoutDirectory != newFileWithoutDirectory && currentDirectory == oldDirectory)
+                    if (oldFileWithoutDirectory != newFileWithoutDirectory && currentDirectory == oldDirectory)
                     {
-                        content = content.Replace(oldedFileWithoutDirectory, newFileWithoutDirectory);
+                        content = content.Replace(oldFileWithoutDirectory, newFileWithoutDirectory);
                     }
                 }
 
