@@ -818,7 +818,7 @@ namespace WebsiteHelper
 
             if (!string.IsNullOrEmpty(modifiedFiles))
             {
-                DialogResult dr = MessageBox.Show($"This files has ben modified outside:\n{modifiedFiles}\nPlease rename or remove them", "Modified files found!!", MessageBoxButtons.OK);
+                MessageBox.Show($"This files has ben modified outside:\n{modifiedFiles}\nPlease rename or remove them", "Modified files found!!", MessageBoxButtons.OK);
                 Close();
             }
         }
